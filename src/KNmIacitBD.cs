@@ -108,7 +108,7 @@ namespace KNmIacitBD
                 throw new COMException(fault.Message);
 
             }
-            catch (System.ServiceModel.CommunicationException ex)
+            catch (Exception ex) when (ex is System.ServiceModel.CommunicationException || ex is System.IO.IOException)
             {
                 InicializaServer();
 
@@ -182,7 +182,7 @@ namespace KNmIacitBD
                 throw new COMException(fault.Message);
 
             }
-            catch (System.ServiceModel.CommunicationException ex)
+            catch (Exception ex) when (ex is System.ServiceModel.CommunicationException || ex is System.IO.IOException)
             {
                 InicializaServer();
                 retorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parms, ref OwnerData);
@@ -234,7 +234,7 @@ namespace KNmIacitBD
                 throw new COMException(fault.Message);
 
             }
-            catch (System.ServiceModel.CommunicationException ex)
+            catch (Exception ex) when (ex is System.ServiceModel.CommunicationException || ex is System.IO.IOException)
             {
                 InicializaServer();
 
@@ -264,7 +264,7 @@ namespace KNmIacitBD
                 throw new COMException(fault.Message);
 
             }
-            catch (System.ServiceModel.CommunicationException ex)
+            catch (Exception ex) when (ex is System.ServiceModel.CommunicationException || ex is System.IO.IOException)
             {
                 InicializaServer();
 
@@ -294,7 +294,7 @@ namespace KNmIacitBD
                 throw new COMException(fault.Message);
 
             }
-            catch (System.ServiceModel.CommunicationException ex)
+            catch (Exception ex) when (ex is System.ServiceModel.CommunicationException || ex is System.IO.IOException)
             {
                 InicializaServer();
 
@@ -324,7 +324,7 @@ namespace KNmIacitBD
                 throw new COMException(fault.Message);
 
             }
-            catch (System.ServiceModel.CommunicationException ex)
+            catch (Exception ex) when (ex is System.ServiceModel.CommunicationException || ex is System.IO.IOException)
             {
                 InicializaServer();
 
@@ -645,7 +645,7 @@ namespace KNmIacitBD
                 throw new COMException(fault.Message);
 
             }
-            catch (System.ServiceModel.CommunicationException ex)
+            catch (Exception ex) when (ex is System.ServiceModel.CommunicationException || ex is System.IO.IOException)
             {
                  
                 InicializaServer();
