@@ -127,16 +127,7 @@ namespace KNmIacitBD
             {
                 InicializaServer();
 
-                retorno = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-
-                if (retorno == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return retorno;
-                }
+                throw new COMException(exc.GetType().FullName + Message);
 
             }
             catch (Exception exc)
@@ -396,13 +387,13 @@ namespace KNmIacitBD
             {
                 p_data_out = 0;
                 p_txtError = ex.Message;
-                return 0;
+                return 1;
             }
             catch (TimeoutException exc)
             {
                 p_data_out = 0;
                 p_txtError = exc.Message;
-                return 0;
+                return 1;
 
             }
             catch (Exception exc)
@@ -666,13 +657,7 @@ namespace KNmIacitBD
 
                 InicializaServer();
 
-                pdata = (object[])pDataIN;
-
-                i = com.EjecutarSQL(pdata, out pdata_out, out pStError);
-
-                pDataOUT = pdata_out;
-
-                
+                throw new COMException(exc.GetType().FullName + "  " + Message);
             }
             catch (Exception exc)
             {

@@ -3,8 +3,11 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
+using System.Threading;
+using System.Threading.Tasks;
 using KNmIacitBD;
 using KNmIacitWCF;
 using Xunit;
@@ -43,6 +46,18 @@ namespace KNmIacitBD.Tests
             return (object[])datos;
         }
 
+        // Retiene la base del servidor un segundo y acorta el plazo del canal, para que la llamada siguiente se venza
+        // en el cliente mientras el servidor aún la aplica.
+        static Task Ocupar(KNmIacit servidor)
+        {
+            ((IContextChannel)typeof(KNmIacit).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(servidor)).OperationTimeout = TimeSpan.FromMilliseconds(300);
+            object conexion = typeof(Servidor).GetField("conexion", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            ManualResetEventSlim tomada = new ManualResetEventSlim();
+            Task ocupada = Task.Run(() => { lock (conexion) { tomada.Set(); Thread.Sleep(1000); } });
+            tomada.Wait();
+            return ocupada;
+        }
+
         static DataSet Leer(object paquete)
         {
             DataSet datos = new DataSet();
@@ -71,6 +86,14 @@ namespace KNmIacitBD.Tests
                 Assert.Equal(0, servidor.ProgramLogin(new object[] { "ANA", "clave1" }, out datos, out error));
                 Assert.Equal(new object[] { "ANA", "Ana Gómez" }, datos);
             }
+
+            int propio = PuertoLibre();
+            ServiceHost anfitrion = Servidor.Abrir(propio);
+            KNmIacit caido = Conectar(propio);
+            anfitrion.Close();
+            object salida;
+            string falla;
+            Assert.Equal(1, caido.ProgramLogin(new object[] { "ANA", "clave1" }, out salida, out falla));
         }
 
         [Fact]
@@ -123,6 +146,12 @@ namespace KNmIacitBD.Tests
                 Assert.Equal(1, errores);
                 Assert.Equal("Clave repetida", fallidas.Rows[0]["NOMBRE"]);
                 Assert.Contains("constraint", (string)fallidas.Rows[0]["ERROR"]);
+
+                datos.AcceptChanges();
+                tabla.Rows.Add(102L, "Prueba vencida", 3000.0);
+                Task ocupada = Ocupar(servidor);
+                Assert.Contains("TimeoutException", Assert.Throws<COMException>(() => servidor.AS_ApplyUpdates("EMPLEADOS", Delta(datos), -1, out errores, ref propietario)).Message);
+                ocupada.Wait();
             }
         }
 
@@ -196,6 +225,11 @@ namespace KNmIacitBD.Tests
                 string error;
                 Assert.Equal(1, servidor.EjecutarSQL(new object[] { "SELECT * FROM NO_EXISTE" }, out datos, out error));
                 Assert.Contains("NO_EXISTE", error);
+
+                Task ocupada = Ocupar(servidor);
+                Assert.Contains("TimeoutException", Assert.Throws<COMException>(() => Ejecutar(servidor, "INSERT INTO RMT (DATOS) VALUES ('Prueba vencida')")).Message);
+                ocupada.Wait();
+                Assert.Equal(new object[] { 1L }, Ejecutar(servidor, "SELECT COUNT(*) FROM RMT WHERE DATOS = 'Prueba vencida'"));
             }
         }
 
@@ -261,6 +295,7 @@ namespace KNmIacitBD.Tests
 
                 anfitrion.Close();
                 anfitrion = Servidor.Abrir(propio);
+                Assert.Throws<COMException>(() => Ejecutar(servidor, "SELECT 1"));
                 Assert.Equal(new object[] { 1L }, Ejecutar(servidor, "SELECT 1"));
             }
             anfitrion.Close();
