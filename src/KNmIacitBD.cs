@@ -13,7 +13,7 @@ namespace KNmIacitBD
     [ComVisible(true), Guid("1FD4BF2E-F3B8-4648-B9DE-6C48A9F8366A")]
     public interface IKNmIacit
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStServidor, string pStServicio);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
         int Generic(object pDataIN, out object pDataOUT);
@@ -38,8 +38,8 @@ namespace KNmIacitBD
         private object g_data_out;
         private string g_Txterror;
 
-        private string g_valueA;
-        private string g_valueB;
+        private string g_servidor;
+        private string g_servicio;
 
         public KNmIacit()
         {
@@ -48,7 +48,7 @@ namespace KNmIacitBD
 
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_servidor, g_servicio);
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
                 throw new COMException(g_Txterror);
@@ -56,11 +56,11 @@ namespace KNmIacitBD
 
         }
 
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStServidor, string pStServicio)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
-            com = new ServiceWrapper<IKNmIacitWCF>(valueA, valueB).Channel;
+            g_servidor = pStServidor;
+            g_servicio = pStServicio;
+            com = new ServiceWrapper<IKNmIacitWCF>(pStServidor, pStServicio).Channel;
         }
 
 
