@@ -32,7 +32,7 @@ namespace KNmIacitBD
     {
         ServiceReference.IKNmIacitWCF com;
 
-        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private string MensajeInactividad = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         private object g_data_in;
         private object g_data_out;
@@ -127,7 +127,7 @@ namespace KNmIacitBD
             {
                 InicializaServer();
 
-                throw new COMException(exc.GetType().FullName + Message);
+                throw new COMException(exc.GetType().FullName + MensajeInactividad);
 
             }
             catch (Exception exc)
@@ -234,7 +234,7 @@ namespace KNmIacitBD
             catch (TimeoutException exc)
             {
 
-                throw new COMException(exc.GetType().FullName + Message);
+                throw new COMException(exc.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exc)
             {
@@ -264,7 +264,7 @@ namespace KNmIacitBD
             catch (TimeoutException exc)
             {
 
-                throw new COMException(exc.GetType().FullName + Message);
+                throw new COMException(exc.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exc)
             {
@@ -294,7 +294,7 @@ namespace KNmIacitBD
             catch (TimeoutException exc)
             {
 
-                throw new COMException(exc.GetType().FullName + Message);
+                throw new COMException(exc.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exc)
             {
@@ -324,7 +324,7 @@ namespace KNmIacitBD
             catch (TimeoutException exc)
             {
 
-                throw new COMException(exc.GetType().FullName + Message);
+                throw new COMException(exc.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exc)
             {
@@ -352,7 +352,7 @@ namespace KNmIacitBD
             catch (TimeoutException exc)
             {
 
-                throw new COMException(exc.GetType().FullName + Message);
+                throw new COMException(exc.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exc)
             {
@@ -439,12 +439,12 @@ namespace KNmIacitBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + Message);
+                throw new COMException(ex.GetType().FullName + MensajeInactividad);
             }
             catch (TimeoutException exc)
             {
 
-                throw new COMException(exc.GetType().FullName + Message);
+                throw new COMException(exc.GetType().FullName + MensajeInactividad);
             }
             catch (Exception exc)
             {
@@ -469,12 +469,12 @@ namespace KNmIacitBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException exc)
             {
 
-                throw new COMException(exc.GetType().FullName + "  " + Message);
+                throw new COMException(exc.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception exc)
             {
@@ -497,12 +497,12 @@ namespace KNmIacitBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException exc)
             {
 
-                throw new COMException(exc.GetType().FullName + "  " + Message);
+                throw new COMException(exc.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception exc)
             {
@@ -532,12 +532,12 @@ namespace KNmIacitBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException exc)
             {
 
-                throw new COMException(exc.GetType().FullName + "  " + Message);
+                throw new COMException(exc.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception exc)
             {
@@ -566,12 +566,12 @@ namespace KNmIacitBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException exc)
             {
 
-                throw new COMException(exc.GetType().FullName + "  " + Message);
+                throw new COMException(exc.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception exc)
             {
@@ -597,12 +597,12 @@ namespace KNmIacitBD
             }
             catch (System.ServiceModel.CommunicationException ex)
             {
-                throw new COMException(ex.GetType().FullName + "  " + Message);
+                throw new COMException(ex.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (TimeoutException exc)
             {
 
-                throw new COMException(exc.GetType().FullName + "  " + Message);
+                throw new COMException(exc.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception exc)
             {
@@ -657,7 +657,7 @@ namespace KNmIacitBD
 
                 InicializaServer();
 
-                throw new COMException(exc.GetType().FullName + "  " + Message);
+                throw new COMException(exc.GetType().FullName + "  " + MensajeInactividad);
             }
             catch (Exception exc)
             {
