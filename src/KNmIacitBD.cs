@@ -182,7 +182,7 @@ namespace KNmIacitBD
                 return retorno;
             }
 
-            catch (TimeoutException exc)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 retorno = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref parms, ref OwnerData);
@@ -552,11 +552,7 @@ namespace KNmIacitBD
             try
             {
 
-                object[] pdata = (object[])pDataIN;
-
-                int i = com.GenerarRMT(pdata);
-
-                return i;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException fault)
             {
